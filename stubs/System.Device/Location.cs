@@ -35,11 +35,7 @@ namespace System.Device.Location {
         public T Location { get; }
     }
 
-    public class GeoPositionChangedEventArgs<T> : EventArgs {
-        public GeoPositionChangedEventArgs(GeoPosition<T> position) { Position = position; }
-
-        public GeoPosition<T> Position { get; }
-    }
+    public class GeoPositionChangedEventArgs<T> : EventArgs { }
 
     public class GeoCoordinateWatcher : IDisposable {
         private readonly GeoPosition<GeoCoordinate> fix;
