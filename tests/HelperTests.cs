@@ -70,6 +70,13 @@ public class HelperTests {
     }
 
     [Fact]
+    public void FixArrivingDuringSecondWaitIsReported() {
+        var (code, json) = Location("--read", "LOCATION_FIX", "1,2,3,0,15");
+        Assert.Equal(0, code);
+        Assert.Equal("available", json.GetProperty("status").GetString());
+    }
+
+    [Fact]
     public void DeniedPermissionAndMissingDevice() {
         Assert.Equal("denied", Location("--request", "LOCATION_FIX", "1,2,3,0", "LOCATION_PERMISSION", "Denied").json.GetProperty("status").GetString());
         Assert.Equal("unavailable", Location("--request").json.GetProperty("status").GetString());

@@ -29,7 +29,7 @@ internal class LocationHelper {
                     Print(watcher.Permission == GeoPositionPermission.Denied ? "denied" : "unavailable");
                     return 0;
                 }
-                for (var attempt = 0; attempt < 2; attempt++) {
+                for (var attempt = 0; attempt <= 2; attempt++) {
                     var position = watcher.Position;
                     var coordinate = position.Location;
                     var age = DateTimeOffset.UtcNow - position.Timestamp;
@@ -41,9 +41,9 @@ internal class LocationHelper {
                         Console.WriteLine("{\"status\":\"available\",\"at\":" + position.Timestamp.ToUnixTimeMilliseconds() + ",\"latitude\":" + coordinate.Latitude.ToString("R", c) + ",\"longitude\":" + coordinate.Longitude.ToString("R", c) + ",\"accuracy\":" + coordinate.HorizontalAccuracy.ToString("R", c) + "}");
                         return 0;
                     }
-                    // Waits up to 10 seconds per attempt, so two attempts bound the wait near 20
-                    // seconds after start.
-                    changed.WaitOne(TimeSpan.FromSeconds(10));
+                    // Waits up to 10 seconds after each of the first two reads, so the wait stays
+                    // near 20 seconds after start and the last read follows the second wait.
+                    if (attempt < 2) changed.WaitOne(TimeSpan.FromSeconds(10));
                 }
                 Print(watcher.Permission == GeoPositionPermission.Denied ? "denied" : "timeout");
                 return 0;

@@ -1,8 +1,9 @@
 // Stand-in for Windows' location device (System.Device.Location), which Mono and these machines
 // lack; it holds only the members that LocationHelper uses. The device is set by two environment
-// variables: LOCATION_FIX="LATITUDE,LONGITUDE,ACCURACY,AGE_SECONDS" (invariant culture) is its fix,
-// stamped AGE_SECONDS before now, and unset means there is no device; LOCATION_PERMISSION is
-// Granted when unset, else Denied or Unknown. It shows no prompt and never moves.
+// variables: LOCATION_FIX="LATITUDE,LONGITUDE,ACCURACY,AGE_SECONDS[,ARRIVAL_SECONDS]" (invariant
+// culture) is its fix, which arrives ARRIVAL_SECONDS (default 0) after start stamped AGE_SECONDS
+// before its arrival, and unset means there is no device; LOCATION_PERMISSION is Granted when
+// unset, else Denied or Unknown. It shows no prompt and never moves.
 using System.Globalization;
 
 namespace System.Device.Location {
@@ -39,6 +40,7 @@ namespace System.Device.Location {
 
     public class GeoCoordinateWatcher : IDisposable {
         private readonly GeoPosition<GeoCoordinate> fix;
+        private readonly DateTimeOffset arrival;
 
         public GeoCoordinateWatcher(GeoPositionAccuracy desiredAccuracy) {
             var permission = Environment.GetEnvironmentVariable("LOCATION_PERMISSION");
@@ -46,15 +48,16 @@ namespace System.Device.Location {
             var text = Environment.GetEnvironmentVariable("LOCATION_FIX");
             if (text == null) return;
             var n = Array.ConvertAll(text.Split(','), s => Double.Parse(s, CultureInfo.InvariantCulture));
-            fix = new GeoPosition<GeoCoordinate>(DateTimeOffset.UtcNow.AddSeconds(-n[3]), new GeoCoordinate(n[0], n[1], n[2]));
+            arrival = DateTimeOffset.UtcNow.AddSeconds(n.Length > 4 ? n[4] : 0);
+            fix = new GeoPosition<GeoCoordinate>(arrival.AddSeconds(-n[3]), new GeoCoordinate(n[0], n[1], n[2]));
         }
 
-        // The device does not move, so no change is ever raised.
+        // No change is ever raised, so each of the helper's waits runs its full length.
         public event EventHandler<GeoPositionChangedEventArgs<GeoCoordinate>> PositionChanged { add { } remove { } }
 
         public GeoPositionPermission Permission { get; }
 
-        public GeoPosition<GeoCoordinate> Position => fix ?? new GeoPosition<GeoCoordinate>(DateTimeOffset.MinValue, GeoCoordinate.Unknown);
+        public GeoPosition<GeoCoordinate> Position => fix != null && DateTimeOffset.UtcNow >= arrival ? fix : new GeoPosition<GeoCoordinate>(DateTimeOffset.MinValue, GeoCoordinate.Unknown);
 
         public bool TryStart(bool suppressPermissionPrompt, TimeSpan timeout) {
             return fix != null && Permission == GeoPositionPermission.Granted;
