@@ -24,7 +24,8 @@ internal class SupportHelper {
             // Only other processes with a main window in this session and owned by this user
             // qualify.
             if (p.Id == Process.GetCurrentProcess().Id || p.SessionId != Process.GetCurrentProcess().SessionId ||
-                p.MainWindowHandle == IntPtr.Zero || Sid(p) != WindowsIdentity.GetCurrent().User.Value) return false;
+                p.MainWindowHandle == IntPtr.Zero) return false;
+            using (var me = WindowsIdentity.GetCurrent()) if (Sid(p) != me.User.Value) return false;
             string n = p.ProcessName.ToLowerInvariant();
             if (n == "data server" || n == "device home" || n.StartsWith("device-home-") || n == "supporthelper" ||
                  n == "explorer" || n == "taskmgr" || n == "systemsettings" || n == "shellexperiencehost" ||
