@@ -6,9 +6,9 @@ using Xunit;
 
 public class HelperTests {
     // Runs a built helper under mono as a caller does: tests/bin/CONFIG/net10.0 -> PROJECT/bin/CONFIG/net48.
-    static (int code, string output) Run(string project, string exe, string[] env, params string[] args) {
+    static (int code, string output) Run(string project, string[] env, params string[] args) {
         var bin = new DirectoryInfo(AppContext.BaseDirectory);
-        var path = Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, project, "bin", bin.Parent.Name, "net48", exe);
+        var path = Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, project, "bin", bin.Parent.Name, "net48", project + ".exe");
         var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
         start.ArgumentList.Add(path);
         foreach (var a in args) start.ArgumentList.Add(a);
@@ -21,10 +21,10 @@ public class HelperTests {
         return (p.ExitCode, output);
     }
 
-    static (int, string) Support(params string[] args) => Run("SupportHelper", "SupportHelper.exe", new string[0], args);
+    static (int, string) Support(params string[] args) => Run("SupportHelper", new string[0], args);
 
     static (int code, JsonElement json) Location(string arg, params string[] env) {
-        var (code, output) = Run("LocationHelper", "LocationHelper.exe", env, arg);
+        var (code, output) = Run("LocationHelper", env, arg);
         return (code, JsonDocument.Parse(output).RootElement);
     }
 
@@ -44,10 +44,10 @@ public class HelperTests {
 
     [Fact]
     public void SelfTestReportsUnavailableAndBadArgumentsExit2() {
-        var (code, output) = Run("LocationHelper", "LocationHelper.exe", new string[0], "--self-test");
+        var (code, output) = Run("LocationHelper", new string[0], "--self-test");
         Assert.Equal(0, code);
         Assert.Matches("^\\{\"status\":\"unavailable\",\"at\":\\d+\\}\r?\n$", output);
-        Assert.Equal((2, ""), Run("LocationHelper", "LocationHelper.exe", new string[0], "--locate"));
+        Assert.Equal((2, ""), Run("LocationHelper", new string[0], "--locate"));
     }
 
     [Fact]
